@@ -89,7 +89,7 @@ namespace S2309_02_APPLICATION
         /// Lists FTDI devices that report a COM port. Returns an empty list if the driver can't be
         /// queried; devices that fail to open or have no COM port are skipped.
         /// </summary>
-        public List<FTDI_Port> FindFdtiUsbDevices()
+        public static List<FTDI_Port> FindFdtiUsbDevices()
         {
             List<FTDI_Port> details = new List<FTDI_Port>();
 
