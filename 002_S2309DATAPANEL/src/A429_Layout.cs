@@ -497,13 +497,13 @@ namespace S2309_DATA_PANEL
                     if (wd != null)
                     {
                         new_log_record += "," + wd.Name;
-                        // The records array is never filled, so a fresh clone of the slot memory
-                        // is made each time.
+                        // The records array is never filled, so a fresh clone of the slot's
+                        // definitions decodes this record's own word.
                         MemoryLocation now_rec = records[(int)record.Label * 4 + (int)record.Sdi];
                         if (now_rec == null) now_rec = wd.Memory.Clone(this, 0);
-                        now_rec.SetMemoryLocation(this, wd.Word, DateTimeOffset.UtcNow);
+                        now_rec.SetMemoryLocation(this, record.Word, DateTimeOffset.UtcNow);
 
-                        foreach (var parameter in wd.Memory.Parameters)
+                        foreach (var parameter in now_rec.Parameters)
                         {
                             new_log_record += "," + parameter.Name + ":" + parameter.ValueString;
                             if (parameter.Units != "") new_log_record = new_log_record + " " + parameter.Units;

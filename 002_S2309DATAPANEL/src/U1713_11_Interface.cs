@@ -206,8 +206,8 @@ namespace S2309_DATA_PANEL
             List<object> discovered = new List<object>();
             try
             {
-                List<Utilities.FTDI_Port> ftdi_ports = Utilities.FindFdtiUsbDevices().Where(pred => pred.NodeDescription == "U1713-11 Stimulation Board").ToList();
-                foreach (Utilities.FTDI_Port port in ftdi_ports)
+                List<S2309_02_APPLICATION.ConnectWindow.FTDI_Port> ftdi_ports = S2309_02_APPLICATION.ConnectWindow.FindFdtiUsbDevices().Where(pred => pred.NodeDescription == "U1713-11 Stimulation Board").ToList();
+                foreach (S2309_02_APPLICATION.ConnectWindow.FTDI_Port port in ftdi_ports)
                 {
                     U1713_11 u1713 = new U1713_11();
                     U1713_11_Interface u1713_interface = new U1713_11_Interface(u1713, port.NodeSerialNumber, port.NodeComportName);
@@ -538,6 +538,15 @@ namespace S2309_DATA_PANEL
                 // A record whose word and ticks are both zero is treated as empty and dropped.
                 if (nRec.Word != 0 || nRec.Ticks != 0)
                 {
+                    // Port ids 16..27 map to ring rows 0..11, which Frame reads. A full ring keeps
+                    // its oldest unread records and drops this one.
+                    int x = (int)nRec.PortId - 16;
+                    if (this.AysncIsPut[x, this.AsyncRecordsPutIndex[x]] == false)
+                    {
+                        this.AsyncRecords[x, this.AsyncRecordsPutIndex[x]] = nRec;
+                        this.AysncIsPut[x, this.AsyncRecordsPutIndex[x]] = true;
+                        this.AsyncRecordsPutIndex[x] = (this.AsyncRecordsPutIndex[x] + 1) % 128;
+                    }
                     if (this.A429_STIMs.Any(pred => pred.Port == nRec.PortId))
                     {
                         A429_STIM a429_needed = this.A429_STIMs.First(pred => pred.Port == nRec.PortId);

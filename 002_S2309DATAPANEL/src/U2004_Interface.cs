@@ -288,7 +288,7 @@ namespace S2309_DATA_PANEL
             List<object> found_list = new List<object>();
             try
             {
-                List<Utilities.FTDI_Port> ports = Utilities.FindFdtiUsbDevices().Where(x => x.NodeDescription == "U2004 Arinc 429 Server").ToList();
+                List<S2309_02_APPLICATION.ConnectWindow.FTDI_Port> ports = S2309_02_APPLICATION.ConnectWindow.FindFdtiUsbDevices().Where(x => x.NodeDescription == "U2004 Arinc 429 Server").ToList();
                 foreach(var port in ports)
                 {
                     U2004_Interface iface = new U2004_Interface(new U2004_11_Dll_Library.U2004(),port.NodeSerialNumber, port.NodeComportName);
@@ -557,7 +557,7 @@ namespace S2309_DATA_PANEL
                     A429_PORT a429 = A429_PORTs.First(pred => pred.Port == nRec.Port);
                     if (a429.ViewModel.IsRun)
                     {
-                        A429_Layout.A429Record rec = new A429_Layout.A429Record((UInt32)nRec.Word, (UInt32)nRec.Time);
+                        A429_Layout.A429Record rec = new A429_Layout.A429Record((UInt32)nRec.Word, nRec.Time);
                         rec.Ticks = nRec.Ticks;
                         a429.ViewModel.Records.Add(rec);
                         // Trimming happens only once managed memory is over the configured limit.
