@@ -16,6 +16,7 @@ namespace S2309_DATA_PANEL
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
+            ScriptLink.Start();
             ConnectNewInterfaces();
         }
 

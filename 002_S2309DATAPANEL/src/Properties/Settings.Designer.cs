@@ -57,5 +57,14 @@ namespace S2309_DATA_PANEL.Properties {
                 return ((uint)(this["MAX_PROGRAM_MEMORY_SIZE"]));
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("4290")]
+        public int SCRIPT_PORT {
+            get {
+                return ((int)(this["SCRIPT_PORT"]));
+            }
+        }
     }
 }
