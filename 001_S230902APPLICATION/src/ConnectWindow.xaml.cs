@@ -56,12 +56,13 @@ namespace S2309_02_APPLICATION
                     App.S2309.SerialNumber = ((FTDI_Port)((ComboBoxItem)COMComboBox.SelectedItem).Tag).NodeSerialNumber;
 
                     // On a failed connect the interface is nulled so the main window won't start
-                    // the data worker.
+                    // the data worker, and the disconnect button stays dimmed.
                     if (App.S2309.Hardware_Interface.UsbConnect(App.S2309.ConnectionName) == false)
                     {
                         App.S2309.Hardware_Interface = null;
+                        MessageBox.Show("unable to connect to " + ((ComboBoxItem)COMComboBox.SelectedItem).Content.ToString());
                     }
-                    ((MainWindow)Application.Current.MainWindow).DisconnectButton.Opacity = 1.0;
+                    else ((MainWindow)Application.Current.MainWindow).DisconnectButton.Opacity = 1.0;
                 }
                 catch
                 {

@@ -43,6 +43,11 @@ namespace S2309_02_APPLICATION
                 get { return _is_run; }
                 set
                 {
+                    // Pausing or resuming clears the timing reference before the flag changes, so
+                    // on resume the first GetPlaybackBuffer call only restarts the clock and the
+                    // paused interval is not replayed as a burst of words, even when the worker
+                    // was mid-call at the pause.
+                    this.lastPlaybackRecordTime = DateTime.MinValue;
                     _is_run = value;
                     if (_is_run == true)
                     {
@@ -53,10 +58,6 @@ namespace S2309_02_APPLICATION
                     {
                         this.StopRunIconSource = ".\\Images\\PlayButton.png";
                         this.StopRunToolTip = "press to run this port...";
-                        // Pausing clears the timing reference, so on resume the first
-                        // GetPlaybackBuffer call only restarts the clock and the paused interval
-                        // is not replayed as a burst of words.
-                        this.lastPlaybackRecordTime = DateTime.MinValue;
                     }
                     NotifyPropertyChange("IsRun");
                 }
@@ -282,7 +283,9 @@ namespace S2309_02_APPLICATION
                     {
                         break;
                     }
-                    lastPlaybackRecordTime = now;
+                    // The reference moves on by the word's gap, not to now, so time left over
+                    // past this gap counts toward the next word.
+                    lastPlaybackRecordTime = lastPlaybackRecordTime.AddTicks(aRecord.MsGap * (TimeSpan.TicksPerMillisecond / 10));
                     msElapsed -= aRecord.MsGap;
 
                     this.PlaybackBuffer.Add(aRecord.Value);
@@ -441,6 +444,7 @@ namespace S2309_02_APPLICATION
             try
             {
                 this.ConnectionText.Text = "U2004 Playback Host  [disconnected]";
+                this.DisconnectButton.Opacity = 0.6;
 
                 if (DataWorkerThread != null)
                 {
