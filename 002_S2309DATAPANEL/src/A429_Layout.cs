@@ -483,10 +483,12 @@ namespace S2309_DATA_PANEL
             {
                 MemoryLocation[] records = new MemoryLocation[1024];
 
-                // Iterates a copy, so records added meanwhile do not break the enumeration.
-                List<A429Record> recordsSnapshot = Records.ToList<A429Record>();
+                // Iterates a copy taken under the lock the data worker holds while it adds and
+                // trims, so records added meanwhile do not break the enumeration.
+                List<A429Record> recordsSnapshot;
+                lock (Records) recordsSnapshot = Records.ToList<A429Record>();
                 List<S2309_Interface.LogRecord> logRecords = new List<S2309_Interface.LogRecord>();
-                foreach (A429Record record in Records.ToList<A429Record>())
+                foreach (A429Record record in recordsSnapshot)
                 {
                     string new_log_record = Name + "," + Convert.ToString(record.Label, 8).PadLeft(3, '0') + "," + "0x" + Convert.ToString(record.Word, 16).ToLower().PadLeft(8, '0');
 
@@ -602,15 +604,16 @@ namespace S2309_DATA_PANEL
             int word_count = 0;
             /// <summary>
             /// Counts words and publishes the rate once more than 5 s have passed. Example: 52
-            /// words over the window give 52 / 5 = 10.4 Hz times RateFactor.
+            /// words over a 5.2 s window give 52 / 5.2 = 10 Hz times RateFactor.
             /// </summary>
             public void ComputeRate()
             {
                 word_count++;
-                if (DateTime.Now.Subtract(last_rate_time).TotalMilliseconds > 5000)
+                double elapsed_ms = DateTime.Now.Subtract(last_rate_time).TotalMilliseconds;
+                if (elapsed_ms > 5000)
                 {
                     last_rate_time = DateTime.Now;
-                    filtered_rate = (word_count / 5.0) * ViewModel.RateFactor;
+                    filtered_rate = (word_count / (elapsed_ms / 1000.0)) * ViewModel.RateFactor;
                     Rate = Math.Round(filtered_rate, 1);
                     word_count = 0;
                     NotifyPropertyChange("Rate");
@@ -870,7 +873,8 @@ namespace S2309_DATA_PANEL
                 string column = e.Column.Header.ToString();
                 string value = ((TextBox)e.EditingElement).Text;
                 A429ViewModel pViewModel = (A429ViewModel)DataContext;
-                UserUpdateValue(pViewModel, wd, column, value);
+                // An edit cancelled with Escape is not applied.
+                if (e.EditAction == DataGridEditAction.Commit) UserUpdateValue(pViewModel, wd, column, value);
                 wd.IsUserEditting = false;
             }
         }

@@ -181,14 +181,15 @@ namespace S2309_DATA_PANEL
         }
 
         /// <summary>
-        /// Aborts the worker and then closes the serial port. Errors, including a worker that was
-        /// never started, are only reported in a message box.
+        /// Aborts the worker, unless the worker itself calls this once the port has closed, and
+        /// then closes the serial port. Errors, including a worker that was never started, are
+        /// only reported in a message box.
         /// </summary>
         public override void Disconnect()
         {
             try
             {
-                DataWorkerThread.Abort();
+                if (DataWorkerThread != Thread.CurrentThread) DataWorkerThread.Abort();
                 ((U1713_11_Dll_Library.U1713_11)this.Hardware_Interface).CommPort.Close();
             }
             catch (Exception e)
@@ -248,9 +249,10 @@ namespace S2309_DATA_PANEL
 
                 foreach (A429_STIM a429_stim in a429_stims)
                 {
-                    // Takes a snapshot with ToList, so records the worker adds meanwhile do not
-                    // disturb the loop.
-                    List<A429_Layout.A429Record> records = a429_stim.ViewModel.Records.ToList();
+                    // Takes a snapshot with ToList under the lock the worker holds while it adds
+                    // and trims, so records the worker adds meanwhile do not disturb the loop.
+                    List<A429_Layout.A429Record> records;
+                    lock (a429_stim.ViewModel.Records) records = a429_stim.ViewModel.Records.ToList();
                     foreach (A429_Layout.A429Record record in records)
                     {
                         // Line format: description padded to 20, the label in 3-digit octal, and
@@ -554,7 +556,7 @@ namespace S2309_DATA_PANEL
                         {
                             A429_Layout.A429Record record = new A429_Layout.A429Record(nRec.Word, nRec.Time);
                             record.Ticks = nRec.Ticks;
-                            a429_needed.ViewModel.Records.Add(record);
+                            lock (a429_needed.ViewModel.Records) a429_needed.ViewModel.Records.Add(record);
 
                             // Only under memory pressure: once a list passes 1024 records, the
                             // oldest 256 are dropped. Unprocessed records are not trimmed.
@@ -562,7 +564,7 @@ namespace S2309_DATA_PANEL
                             {
                                 if (a429_needed.ViewModel.Records.Count > 1024)
                                 {
-                                    a429_needed.ViewModel.Records.RemoveRange(0, 256);
+                                    lock (a429_needed.ViewModel.Records) a429_needed.ViewModel.Records.RemoveRange(0, 256);
                                 }
                             }
 

@@ -559,7 +559,7 @@ namespace S2309_DATA_PANEL
                     {
                         A429_Layout.A429Record rec = new A429_Layout.A429Record((UInt32)nRec.Word, nRec.Time);
                         rec.Ticks = nRec.Ticks;
-                        a429.ViewModel.Records.Add(rec);
+                        lock (a429.ViewModel.Records) a429.ViewModel.Records.Add(rec);
                         // Trimming happens only once managed memory is over the configured limit.
                         // It removes the oldest 256 records whenever more than 1024 are held, so
                         // the list stays close to 1024 records instead of growing without bound.
@@ -567,7 +567,7 @@ namespace S2309_DATA_PANEL
                         {
                             if (a429.ViewModel.Records.Count > 1024)
                             {
-                                a429.ViewModel.Records.RemoveRange(0, 256);
+                                lock (a429.ViewModel.Records) a429.ViewModel.Records.RemoveRange(0, 256);
                             }
                         }
                         a429.ViewModel.UnProcessedRecordsBuffer.Add(rec);
