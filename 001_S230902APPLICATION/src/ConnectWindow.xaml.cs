@@ -24,7 +24,7 @@ namespace S2309_02_APPLICATION
 
             // Only devices whose FTDI description is exactly "U2004 Arinc 429 Server" are listed;
             // each item's Tag keeps its FTDI_Port for the connect step.
-            foreach (FTDI_Port port in FindFdtiUsbDevices().Where(pred => (pred.NodeDescription == "U2004 Arinc 429 Server")).ToList())
+            foreach (FTDI_Port port in FindFtdiUsbDevices().Where(pred => (pred.NodeDescription == "U2004 Arinc 429 Server")).ToList())
             {
                 ComboBoxItem item = new ComboBoxItem();
                 item.Content = "u2004 - " + port.NodeSerialNumber;
@@ -90,7 +90,7 @@ namespace S2309_02_APPLICATION
         /// Lists FTDI devices that report a COM port. Returns an empty list if the driver can't be
         /// queried; devices that fail to open or have no COM port are skipped.
         /// </summary>
-        public static List<FTDI_Port> FindFdtiUsbDevices()
+        public static List<FTDI_Port> FindFtdiUsbDevices()
         {
             List<FTDI_Port> details = new List<FTDI_Port>();
 

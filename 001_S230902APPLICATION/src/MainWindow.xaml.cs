@@ -26,7 +26,7 @@ namespace S2309_02_APPLICATION
                 /// <summary>
                 /// Gap since the previous word, in tenths of a millisecond; 0 for the first word.
                 /// </summary>
-                public Int32 MsGap;
+                public Int32 TenthsMillisecondsGap;
                 public UInt32 Value;
             }
 
@@ -192,7 +192,7 @@ namespace S2309_02_APPLICATION
                                 {
                                     // The first word has no gap, so it goes out on the first timed
                                     // call; its stamp is kept for the duration text.
-                                    aRecord.MsGap = 0;
+                                    aRecord.TenthsMillisecondsGap = 0;
                                     firstTime = nextTime;
                                 }
                                 else
@@ -217,7 +217,7 @@ namespace S2309_02_APPLICATION
                                         this.IsRun = false;
                                         break;
                                     }
-                                    aRecord.MsGap = nextTime - previousTime;
+                                    aRecord.TenthsMillisecondsGap = nextTime - previousTime;
                                 }
                                 previousTime = nextTime;
                                 this.PlaybackRecording.Add(aRecord);
@@ -271,22 +271,22 @@ namespace S2309_02_APPLICATION
 
                 DateTime now = DateTime.Now;
 
-                // Elapsed time is scaled to tenths of a millisecond to match MsGap.
-                double msElapsed = (double)now.Subtract(lastPlaybackRecordTime).TotalMilliseconds * 10;
+                // Elapsed time is scaled to tenths of a millisecond to match TenthsMillisecondsGap.
+                double tenthsMillisecondsElapsed = (double)now.Subtract(lastPlaybackRecordTime).TotalMilliseconds * 10;
                 while (true)
                 {
 
                     PlaybackRecord aRecord = this.PlaybackRecording[this.PlaybackIndex];
                     // Words are taken in order while the elapsed time covers each one's gap;
                     // several words with small gaps can go out in one call.
-                    if (msElapsed < aRecord.MsGap)
+                    if (tenthsMillisecondsElapsed < aRecord.TenthsMillisecondsGap)
                     {
                         break;
                     }
                     // The reference moves on by the word's gap, not to now, so time left over
                     // past this gap counts toward the next word.
-                    lastPlaybackRecordTime = lastPlaybackRecordTime.AddTicks(aRecord.MsGap * (TimeSpan.TicksPerMillisecond / 10));
-                    msElapsed -= aRecord.MsGap;
+                    lastPlaybackRecordTime = lastPlaybackRecordTime.AddTicks(aRecord.TenthsMillisecondsGap * (TimeSpan.TicksPerMillisecond / 10));
+                    tenthsMillisecondsElapsed -= aRecord.TenthsMillisecondsGap;
 
                     this.PlaybackBuffer.Add(aRecord.Value);
 

@@ -207,7 +207,7 @@ namespace S2309_DATA_PANEL
             List<object> discovered = new List<object>();
             try
             {
-                List<S2309_02_APPLICATION.ConnectWindow.FTDI_Port> ftdi_ports = S2309_02_APPLICATION.ConnectWindow.FindFdtiUsbDevices().Where(pred => pred.NodeDescription == "U1713-11 Stimulation Board").ToList();
+                List<S2309_02_APPLICATION.ConnectWindow.FTDI_Port> ftdi_ports = S2309_02_APPLICATION.ConnectWindow.FindFtdiUsbDevices().Where(pred => pred.NodeDescription == "U1713-11 Stimulation Board").ToList();
                 foreach (S2309_02_APPLICATION.ConnectWindow.FTDI_Port port in ftdi_ports)
                 {
                     U1713_11 u1713 = new U1713_11();
@@ -331,13 +331,13 @@ namespace S2309_DATA_PANEL
                                         for (int i = 0; i < num_records && i < 8; i++)
                                         {
                                             if (this.AsyncRecords[index, this.AsyncRecordsGetIndex[index]] != null &&
-                                                this.AysncIsPut[index, this.AsyncRecordsGetIndex[index]] == true)
+                                                this.AsyncIsPut[index, this.AsyncRecordsGetIndex[index]] == true)
                                             {
                                                 records.Add(this.AsyncRecords[index, this.AsyncRecordsGetIndex[index]]);
                                                 // Clearing the put flag before advancing the get
                                                 // index frees the slot, so a record is never handed
                                                 // out twice.
-                                                this.AysncIsPut[index, this.AsyncRecordsGetIndex[index]] = false;
+                                                this.AsyncIsPut[index, this.AsyncRecordsGetIndex[index]] = false;
                                                 // The index wraps at the ring size of 128.
                                                 this.AsyncRecordsGetIndex[index] = (this.AsyncRecordsGetIndex[index] + 1) % 128;
                                             }
@@ -432,10 +432,10 @@ namespace S2309_DATA_PANEL
 
         /// <summary>
         /// Twelve rings of 128 A429 records, one per port id 16..27, read by Frame. A slot is valid
-        /// only while its AysncIsPut flag is true.
+        /// only while its AsyncIsPut flag is true.
         /// </summary>
         private U1713_11.A429.Record[,] AsyncRecords = new U1713_11.A429.Record[12, 128];
-        private bool[,] AysncIsPut = new bool[12, 128];
+        private bool[,] AsyncIsPut = new bool[12, 128];
         private int[] AsyncRecordsGetIndex = new int[12];
         private int[] AsyncRecordsPutIndex = new int[12];
 
@@ -543,10 +543,10 @@ namespace S2309_DATA_PANEL
                     // Port ids 16..27 map to ring rows 0..11, which Frame reads. A full ring keeps
                     // its oldest unread records and drops this one.
                     int x = (int)nRec.PortId - 16;
-                    if (this.AysncIsPut[x, this.AsyncRecordsPutIndex[x]] == false)
+                    if (this.AsyncIsPut[x, this.AsyncRecordsPutIndex[x]] == false)
                     {
                         this.AsyncRecords[x, this.AsyncRecordsPutIndex[x]] = nRec;
-                        this.AysncIsPut[x, this.AsyncRecordsPutIndex[x]] = true;
+                        this.AsyncIsPut[x, this.AsyncRecordsPutIndex[x]] = true;
                         this.AsyncRecordsPutIndex[x] = (this.AsyncRecordsPutIndex[x] + 1) % 128;
                     }
                     if (this.A429_STIMs.Any(pred => pred.Port == nRec.PortId))
@@ -762,9 +762,9 @@ namespace S2309_DATA_PANEL
 
         private void updateUARTParameters()
         {
-            foreach (UART_STIM u1553_stim in this.UART_STIMs)
+            foreach (UART_STIM uart_stim in this.UART_STIMs)
             {
-                u1553_stim.ViewModel.Update();
+                uart_stim.ViewModel.Update();
             }
         }
         /// <summary>

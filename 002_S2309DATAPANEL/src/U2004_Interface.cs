@@ -145,12 +145,12 @@ namespace S2309_DATA_PANEL
         U2004_Disc_Layout disc_layout;
 
         /// <summary>
-        /// Each of the 12 ports (codes 0x10..0x1B) has a ring of 128 records. AysncIsPut marks the
+        /// Each of the 12 ports (codes 0x10..0x1B) has a ring of 128 records. AsyncIsPut marks the
         /// slots that are filled and not yet read, and it is the only handshake between the two
         /// indices.
         /// </summary>
         U2004_11_Dll_Library.U2004.A429Record[,] AsyncRecords = new U2004_11_Dll_Library.U2004.A429Record[12, 128];
-        bool[,] AysncIsPut = new bool[12, 128];
+        bool[,] AsyncIsPut = new bool[12, 128];
         int[] AsyncRecordsGetIndex = new int[12];
         int[] AsyncRecordsPutIndex = new int[12];
 
@@ -288,7 +288,7 @@ namespace S2309_DATA_PANEL
             List<object> found_list = new List<object>();
             try
             {
-                List<S2309_02_APPLICATION.ConnectWindow.FTDI_Port> ports = S2309_02_APPLICATION.ConnectWindow.FindFdtiUsbDevices().Where(x => x.NodeDescription == "U2004 Arinc 429 Server").ToList();
+                List<S2309_02_APPLICATION.ConnectWindow.FTDI_Port> ports = S2309_02_APPLICATION.ConnectWindow.FindFtdiUsbDevices().Where(x => x.NodeDescription == "U2004 Arinc 429 Server").ToList();
                 foreach(var port in ports)
                 {
                     U2004_Interface iface = new U2004_Interface(new U2004_11_Dll_Library.U2004(),port.NodeSerialNumber, port.NodeComportName);
@@ -389,14 +389,14 @@ namespace S2309_DATA_PANEL
                                 {
                                     if (AsyncRecords[index, AsyncRecordsGetIndex[index]] != null)
                                     {
-                                        if (AysncIsPut[index, AsyncRecordsGetIndex[index]])
+                                        if (AsyncIsPut[index, AsyncRecordsGetIndex[index]])
                                         {
                                             records.Add(AsyncRecords[index, AsyncRecordsGetIndex[index]]);
                                             // Clearing the flag frees the slot for the receive
                                             // side, which writes only into slots whose flag is
                                             // false. The read index wraps at 128, so index 127
                                             // advances to 0.
-                                            AysncIsPut[index, AsyncRecordsGetIndex[index]] = false;
+                                            AsyncIsPut[index, AsyncRecordsGetIndex[index]] = false;
                                             AsyncRecordsGetIndex[index] = (AsyncRecordsGetIndex[index] + 1) % 128;
                                             continue;
                                         }
@@ -546,10 +546,10 @@ namespace S2309_DATA_PANEL
                 // If the ring for this port is full, the new record is not stored in it and the
                 // put index does not move. The record still goes to the view below. The rings keep
                 // the oldest unread words and drop the newest.
-                if (AysncIsPut[x, AsyncRecordsPutIndex[x]] == false)
+                if (AsyncIsPut[x, AsyncRecordsPutIndex[x]] == false)
                 {
                     AsyncRecords[x, AsyncRecordsPutIndex[x]] = nRec;
-                    AysncIsPut[x, AsyncRecordsPutIndex[x]] = true;
+                    AsyncIsPut[x, AsyncRecordsPutIndex[x]] = true;
                     AsyncRecordsPutIndex[x] = (AsyncRecordsPutIndex[x] + 1) % 128;
                 }
                 if (A429_PORTs.Any(pred => pred.Port == nRec.Port))
