@@ -272,7 +272,7 @@ namespace S2309_02_APPLICATION
                 DateTime now = DateTime.Now;
 
                 // Elapsed time is scaled to tenths of a millisecond to match TenthsMillisecondsGap.
-                double tenthsMillisecondsElapsed = (double)now.Subtract(lastPlaybackRecordTime).TotalMilliseconds * 10;
+                double tenthsMillisecondsElapsed = now.Subtract(lastPlaybackRecordTime).TotalMilliseconds * 10;
                 while (true)
                 {
 
@@ -320,8 +320,7 @@ namespace S2309_02_APPLICATION
                     int seconds = Int32.Parse(fields[2].Substring(0, 2));
                     int tenthsMilliseconds = Int32.Parse(fields[2].Substring(3, 4));
 
-                    int total = tenthsMilliseconds + seconds * 10000 + minutes * 10000 * 60 + hours * 10000 * 60 * 60;
-                    return total;
+                    return tenthsMilliseconds + seconds * 10000 + minutes * 10000 * 60 + hours * 10000 * 60 * 60;
                 }
                 catch
                 {

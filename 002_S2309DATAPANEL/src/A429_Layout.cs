@@ -481,8 +481,6 @@ namespace S2309_DATA_PANEL
             /// </summary>
             public List<S2309_Interface.LogRecord> GetLogRecords()
             {
-                MemoryLocation[] records = new MemoryLocation[1024];
-
                 // Iterates a copy taken under the lock the data worker holds while it adds and
                 // trims, so records added meanwhile do not break the enumeration.
                 List<A429Record> recordsSnapshot;
@@ -499,10 +497,8 @@ namespace S2309_DATA_PANEL
                     if (wd != null)
                     {
                         new_log_record += "," + wd.Name;
-                        // The records array is never filled, so a fresh clone of the slot's
-                        // definitions decodes this record's own word.
-                        MemoryLocation now_rec = records[(int)record.Label * 4 + (int)record.Sdi];
-                        if (now_rec == null) now_rec = wd.Memory.Clone(this, 0);
+                        // A fresh clone of the slot's definitions decodes this record's own word.
+                        MemoryLocation now_rec = wd.Memory.Clone(this, 0);
                         now_rec.SetMemoryLocation(this, record.Word, DateTimeOffset.UtcNow);
 
                         foreach (var parameter in now_rec.Parameters)
@@ -540,7 +536,7 @@ namespace S2309_DATA_PANEL
                 A429Word wd = null;
                 if ((label < 256) && (sdi < 4))
                 {
-                    wd = Cache[(int)label * 4 + (int)0];
+                    wd = Cache[(int)label * 4];
                     if (wd.IsUniqueSDI) wd = Cache[(int)label * 4 + (int)sdi];
                 }
                 return wd;
@@ -796,7 +792,7 @@ namespace S2309_DATA_PANEL
                             }
                             foreach (XElement a429Parameter in value.Elements("parameter"))
                             {
-                                MemoryParameter parameter = App.S2309.AppSharedMemory.AddNew_MemoryParameter(Memory, a429Parameter);
+                                App.S2309.AppSharedMemory.AddNew_MemoryParameter(Memory, a429Parameter);
                             }
                         }
                     }

@@ -283,12 +283,10 @@ namespace S2309_DATA_PANEL
         /// </summary>
         public override string Command(string command)
         {
-            string rx = null;
-
-            rx = Utilities.Command(typeof(U1713_11_Interface), this, command);
+            string rx = Utilities.Command(typeof(U1713_11_Interface), this, command);
             if (rx == null)
             {
-                rx = Utilities.Command(typeof(U1713_11), ((U1713_11_Dll_Library.U1713_11)this.Hardware_Interface), command);
+                rx = Utilities.Command(typeof(U1713_11), this.Hardware_Interface, command);
             }
 
             return rx;
@@ -513,7 +511,7 @@ namespace S2309_DATA_PANEL
                                 // once.
                                 if (PowerControl_U1713.PowerCommandRequest != -1)
                                 {
-                                    ((U1713_11)this.Hardware_Interface).PowerU1713On(PowerControl_U1713.PowerCommandRequest == 1 ? true : false);
+                                    ((U1713_11)this.Hardware_Interface).PowerU1713On(PowerControl_U1713.PowerCommandRequest == 1);
                                     PowerControl_U1713.PowerCommandRequest = -1;
                                 }
                             }
@@ -893,8 +891,8 @@ namespace S2309_DATA_PANEL
                 if (Enum.TryParse(port, out u1713_11_port))
                 {
                     // These range checks rely on each port group being contiguous in the enum.
-                    if ((int)u1713_11_port >= (int)U1713_11.Port.RX_0 &&
-                     (int)u1713_11_port <= (int)U1713_11.Port.BASE_RX_5)
+                    if (u1713_11_port >= U1713_11.Port.RX_0 &&
+                     u1713_11_port <= U1713_11.Port.BASE_RX_5)
                     {
                         //A429 STIM
                         foreach (A429_STIM a429_stim in this.A429_STIMs)
@@ -915,40 +913,40 @@ namespace S2309_DATA_PANEL
                             if (isFound) return true;
                         }
                     }
-                    else if ((int)u1713_11_port >= (int)U1713_11.Port.SIGNAL_IN_X_0 &&
-                    (int)u1713_11_port <= (int)U1713_11.Port.SIGNAL_IN_X_23)
+                    else if (u1713_11_port >= U1713_11.Port.SIGNAL_IN_X_0 &&
+                    u1713_11_port <= U1713_11.Port.SIGNAL_IN_X_23)
                     {
                         this.SIGNALS_STIM.Layout.Context.SIGNAL_IN_STIM_X[(int)u1713_11_port - (int)U1713_11.Port.SIGNAL_IN_X_0].XmlDefinition = Utilities.GetXmlFromIcdPathAndName(absolute_path, "signalIn", bus_name);
                         return true;
                     }
-                    else if ((int)u1713_11_port >= (int)U1713_11.Port.DISC_OUT_X_0 &&
-                    (int)u1713_11_port <= (int)U1713_11.Port.DISC_OUT_X_31)
+                    else if (u1713_11_port >= U1713_11.Port.DISC_OUT_X_0 &&
+                    u1713_11_port <= U1713_11.Port.DISC_OUT_X_31)
                     {
                         this.SIGNALS_STIM.Layout.Context.DISC_OUT_STIM_X[(int)u1713_11_port - (int)U1713_11.Port.DISC_OUT_X_0].XmlDefinition = Utilities.GetXmlFromIcdPathAndName(absolute_path, "discOut", bus_name);
                         return true;
                     }
-                    else if ((int)u1713_11_port >= (int)U1713_11.Port.V_DISC_OUT_X_0 &&
-                   (int)u1713_11_port <= (int)U1713_11.Port.V_DISC_OUT_X_1)
+                    else if (u1713_11_port >= U1713_11.Port.V_DISC_OUT_X_0 &&
+                   u1713_11_port <= U1713_11.Port.V_DISC_OUT_X_1)
                     {
                         this.SIGNALS_STIM.Layout.Context.V_DISC_OUT_STIM_X[(int)u1713_11_port - (int)U1713_11.Port.V_DISC_OUT_X_0].XmlDefinition = Utilities.GetXmlFromIcdPathAndName(absolute_path, "discOut", bus_name);
                         return true;
                     }
-                    else if ((int)u1713_11_port >= (int)U1713_11.Port.PASS_THRU_X_0 &&
-                   (int)u1713_11_port <= (int)U1713_11.Port.PASS_THRU_X_7)
+                    else if (u1713_11_port >= U1713_11.Port.PASS_THRU_X_0 &&
+                   u1713_11_port <= U1713_11.Port.PASS_THRU_X_7)
                     {
                         this.SIGNALS_STIM.Layout.Context.PASS_THRU_STIM_X[(int)u1713_11_port - (int)U1713_11.Port.PASS_THRU_X_0].XmlDefinition = Utilities.GetXmlFromIcdPathAndName(absolute_path, "discOut", bus_name);
                         return true;
                     }
-                    else if ((int)u1713_11_port >= (int)U1713_11.Port.RS232_0 &&
-                     (int)u1713_11_port <= (int)U1713_11.Port.RS422_1)
+                    else if (u1713_11_port >= U1713_11.Port.RS232_0 &&
+                     u1713_11_port <= U1713_11.Port.RS422_1)
                     {
                         // Indexing UART_STIMs here relies on the add order in Connect matching the
                         // enum order.
                         this.UART_STIMs[(int)u1713_11_port - (int)U1713_11.Port.RS232_0].ViewModel.XmlDefinition = Utilities.GetXmlFromIcdPathAndName(absolute_path, "uartPort", bus_name);
                         return true;
                     }
-                    else if ((int)u1713_11_port >= (int)U1713_11.Port.ANALOG_IN_X_0 &&
-                    (int)u1713_11_port <= (int)U1713_11.Port.ANALOG_IN_X_3)
+                    else if (u1713_11_port >= U1713_11.Port.ANALOG_IN_X_0 &&
+                    u1713_11_port <= U1713_11.Port.ANALOG_IN_X_3)
                     {
                         this.SIGNALS_STIM.Layout.Context.ANALOG_IN_STIM_X[(int)u1713_11_port - (int)U1713_11.Port.ANALOG_IN_X_0].XmlDefinition = Utilities.GetXmlFromIcdPathAndName(absolute_path, "analogIn", bus_name);
                         return true;

@@ -349,7 +349,7 @@ namespace S2309_DATA_PANEL
             string reply = Utilities.Command(typeof(U2004_Interface), this, command);
             if (reply == null)
             {
-                reply = Utilities.Command(typeof(U2004_11_Dll_Library.U2004), (U2004_11_Dll_Library.U2004)Hardware_Interface, command);
+                reply = Utilities.Command(typeof(U2004_11_Dll_Library.U2004), Hardware_Interface, command);
             }
             return reply;
         }
@@ -470,7 +470,6 @@ namespace S2309_DATA_PANEL
         {
             DateTime DTNowInterface = DateTime.Now;
             DateTime DTNowParameter = DateTime.Now;
-            DateTime DTNowStatus = DateTime.Now;
             try
             {
                 U2004_11_Dll_Library.U2004 Inf = (U2004_11_Dll_Library.U2004)Hardware_Interface;
@@ -510,7 +509,7 @@ namespace S2309_DATA_PANEL
                             // addA429RecordsToUnProcessedRecordsBuffer checks before trimming the
                             // record lists. The value is in whole MB, rounded down.
                             long mb_used = GC.GetTotalMemory(false) / 1024 / 1024;
-                            collectionsAreTooLarge = mb_used > (long)Properties.Settings.Default.MAX_PROGRAM_MEMORY_SIZE;
+                            collectionsAreTooLarge = mb_used > Properties.Settings.Default.MAX_PROGRAM_MEMORY_SIZE;
                             Application.Current.Dispatcher.Invoke(() =>
                             {
                                 disc_layout.FaultTextBlock.Text = "async:          " + ((U2004_11_Dll_Library.U2004)Hardware_Interface).FramesAsyncCount +
@@ -557,7 +556,7 @@ namespace S2309_DATA_PANEL
                     A429_PORT a429 = A429_PORTs.First(pred => pred.Port == nRec.Port);
                     if (a429.ViewModel.IsRun)
                     {
-                        A429_Layout.A429Record rec = new A429_Layout.A429Record((UInt32)nRec.Word, nRec.Time);
+                        A429_Layout.A429Record rec = new A429_Layout.A429Record(nRec.Word, nRec.Time);
                         rec.Ticks = nRec.Ticks;
                         lock (a429.ViewModel.Records) a429.ViewModel.Records.Add(rec);
                         // Trimming happens only once managed memory is over the configured limit.
